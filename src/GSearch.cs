@@ -5,7 +5,6 @@ using System.Security.Policy;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
-using CefSharp.DevTools.Network;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Minetia.Properties;

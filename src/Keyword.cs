@@ -13,7 +13,6 @@ using CefSharp;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Minetia.Properties;
-using static CefSharp.DevTools.Page.Viewport;
 
 namespace Minetia
 {

@@ -435,6 +435,7 @@ namespace Minetia
                                     new Log().Error(MethodBase.GetCurrentMethod().DeclaringType.FullName + "." + MethodBase.GetCurrentMethod().Name + "- " + ex.GetType().ToString() + "：" + ex.Message);
                                 }
                             }
+                            _sonKwList.RemoveAt(0);
                         }
 
                         new Keyword().UpdateMainKeywordStatus(_mainKwList[0].KeyWordId, 2);

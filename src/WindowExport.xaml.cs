@@ -237,7 +237,7 @@ namespace Minetia
                                 int row2 = 1;
                                 if (checkBoxWaAccount.IsChecked == true)
                                 {
-                                    worksheet.Cell(i, row2).Value = waProfile.Phone.ToString();
+                                    worksheet.Cell(i, row2).Value = waProfile.WaAccount.ToString();
                                     row2++;
                                 }
                                 if (checkBoxWaName.IsChecked == true)
@@ -303,7 +303,7 @@ namespace Minetia
                             string line = string.Empty;
                             if (checkBoxWaAccount.IsChecked == true)
                             {
-                                line += waProfile.Phone + ",";
+                                line += waProfile.WaAccount + ",";
                             }
                             if (checkBoxWaName.IsChecked == true)
                             {
