@@ -17,7 +17,7 @@ namespace AppServer
 {
     public class Server
     {
-        public static readonly Version CurrentVersion = new Version(1, 0, 0, 0);
+        private static readonly Version CurrentVersion = new Version(1, 0, 0, 0);
 
         private readonly HttpListener _listener = new HttpListener();
         private readonly Dictionary<string, string> _userIds = new Dictionary<string, string>();

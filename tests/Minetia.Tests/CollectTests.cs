@@ -13,7 +13,7 @@ namespace Minetia.Tests
         private static SiteHandler Site(HttpStatusCode status, string page)
         {
             // As MainWindow sets the client that fetches profile pages.
-            var site = new SiteHandler(request => (status, page));
+            var site = new SiteHandler(status, page);
             GlobalVars.GlobalHcWhatsapp = new HttpClient(site);
             return site;
         }

@@ -71,7 +71,7 @@ namespace Minetia.Tests
             Func<string, string> backups = account => Rows("SELECT backups_status FROM sp_whatsapp WHERE wa_account=@acc", ("@acc", account))[0]["backups_status"];
 
             // A refusing service gets the collected row only, and nothing is marked.
-            var refusing = new SiteHandler(request => (HttpStatusCode.ServiceUnavailable, ""));
+            var refusing = new SiteHandler(HttpStatusCode.ServiceUnavailable, "");
             GlobalVars.GlobalHcApp = new HttpClient(refusing);
             Settings.Default.Root = _service.Root;
             new MinetiaApp().UploadAsync();
