@@ -186,7 +186,7 @@ namespace Minetia
                     // Shutdown returns without stopping this method, so Process.Start below still
                     // runs.
                     Application.Current.Shutdown();
-                    System.Diagnostics.Process.Start(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName, System.Diagnostics.Process.GetCurrentProcess().StartInfo.Arguments);
+                    System.Diagnostics.Process.Start(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
                     Application.Current.Shutdown();
                 }
                 else
