@@ -388,8 +388,11 @@ namespace Minetia
                             // becomes the sync time, which is the value the daily check reads.
                             sql += " ON CONFLICT(keyword) DO UPDATE SET update_time = strftime('%s', 'now')";
 
-                            //执行更新
-                            celSqlite.Excute(sql, paras, rows => { });
+                            //执行更新，没有新关键词时不执行空的INSERT
+                            if (i > 0)
+                            {
+                                celSqlite.Excute(sql, paras, rows => { });
+                            }
                         }
                     }
                 }

@@ -46,9 +46,9 @@ namespace Minetia
             {
                 //初始化代理
                 InitializeHc();
-                //绑定数据
-                DataContext = this;
+                //绑定数据，列表要在DataContext之前创建
                 WaProfileList = new ObservableCollection<WaProfile>();
+                DataContext = this;
                 GlobalVars.GlobalHcApp = new HttpClient();
                 //从服务器上获取爬取配置和UserAgent_new
                 InitializeConf();
@@ -68,6 +68,7 @@ namespace Minetia
                 //第二步：初始化CEF类
                 InitializeCef();
                 gBrowser = new ChromiumWebBrowser();
+                gBrowser.RequestHandler = new ProxyRequestHandler();
                 gBrowser.FrameLoadEnd += GoogleBrowser_FrameLoadEnd;
                 gridWeb.Children.Add(gBrowser);
                 //检查更新_new
@@ -105,17 +106,8 @@ namespace Minetia
                             //socks5网络代理设置
                             var proxyIp = Properties.Settings.Default.ProxyIp;
                             var proxyPort = Properties.Settings.Default.ProxyPort;
-                            var proxyUser = Properties.Settings.Default.ProxyUser;
-                            var proxyPw = Properties.Settings.Default.ProxyPw;
-                            var proxyStr = string.Empty;
-                            if (!string.IsNullOrEmpty(proxyUser) && !string.IsNullOrEmpty(proxyPw))
-                            {
-                                proxyStr = proxyIp + ":" + proxyPort + "@" + proxyUser + ":" + proxyPw;
-                            }
-                            else
-                            {
-                                proxyStr = proxyIp + ":" + proxyPort;
-                            }
+                            //proxy-server只能是ip:port，代理的账号密码由浏览器的ProxyRequestHandler提供
+                            var proxyStr = proxyIp + ":" + proxyPort;
                             settings.CefCommandLineArgs.Add("proxy-server", proxyStr);
                             break;
                         case 3:
@@ -538,6 +530,8 @@ namespace Minetia
         /// </summary>
         public void SingleCollect()
         {
+            //记下本次爬取的取消源，停止后重新开始会换新的_cts，旧线程仍按自己的取消源退出
+            var cts = _cts;
             try
             {
                 var minTime = Properties.Settings.Default.MinTime;
@@ -546,7 +540,7 @@ namespace Minetia
                 _failCount = 0;
                 while (_kwList != null && _kwList.Count > 0 && _failCount <= 3)
                 {
-                    _cts.Token.ThrowIfCancellationRequested();
+                    cts.Token.ThrowIfCancellationRequested();
                     //使用上次爬取的页面爬取
                     int pageStart = new Keyword().CheckCollectStatus(_kwList[0].KeyWord);
                     if (pageStart == 0)//页码为0表示该关键词已经爬取完成了，跳过该关键词
@@ -565,7 +559,7 @@ namespace Minetia
                     }
                     while (_kwList[0] != null && _kwList[0].Page <= 30 && _kwList[0].Status == 1 && _failCount <= 3)
                     {
-                        _cts.Token.ThrowIfCancellationRequested();
+                        cts.Token.ThrowIfCancellationRequested();
                         try
                         {
                             int start = (_kwList[0].Page - 1) * 10;
@@ -575,7 +569,7 @@ namespace Minetia
                             }
                             _kwList[0].Page++;
                             new Keyword().UpdateSonKeywordPage(_kwList[0].KeyWord, _kwList[0].Page);
-                            var url = "https://www.google.com/search?q=" + _kwList[0].KeyWord + "+site:https://wa.me&start=" + start.ToString();
+                            var url = "https://www.google.com/search?q=" + Uri.EscapeDataString(_kwList[0].KeyWord) + "+site:https://wa.me&start=" + start.ToString();
                             gBrowser.LoadUrlAsync(url);
                             Thread.Sleep(new Random().Next(minTime * 1000,maxTime* 1000)*10+intervalTime * 1000);
                         }
@@ -591,7 +585,11 @@ namespace Minetia
             }
             catch (OperationCanceledException)
             {
-                StopShow();
+                //已重新开始时不能停掉新的爬取
+                if (cts == _cts)
+                {
+                    StopShow();
+                }
             }
             catch (Exception ex)
             {

@@ -306,7 +306,7 @@ namespace Minetia
                 // whether the process started and does not wait for it.
                 Process p = new Process();
                 p.StartInfo.FileName = "./Update.exe";
-                p.StartInfo.UseShellExecute = false;
+                p.StartInfo.UseShellExecute = true;
                 p.StartInfo.Verb = "runas";
                 return p.Start();
             }

@@ -36,8 +36,8 @@ namespace Minetia
         public WindowBatchCollect()
         {
             InitializeComponent();
-            this.DataContext = this;
             KeyWordList = new ObservableCollection<KeyWordInfo>();
+            this.DataContext = this;
         }
 
         private void DataGrid_LoadingRow(object sender, DataGridRowEventArgs e)
@@ -57,6 +57,7 @@ namespace Minetia
             try
             {
                 gBrowser = new ChromiumWebBrowser();
+                gBrowser.RequestHandler = new ProxyRequestHandler();
                 gBrowser.FrameLoadEnd += GoogleBrowser_FrameLoadEnd;
                 gridWeb.Children.Add(gBrowser);
                 ShowKeyWord();
@@ -378,6 +379,8 @@ namespace Minetia
 
         private void BatchCollect()
         {
+            // 记下本次爬取的取消源，停止后重新开始会换新的_cts，旧线程仍按自己的取消源退出
+            CancellationTokenSource cts = _cts;
             try
             {
                 _collectCount = 0;
@@ -389,7 +392,7 @@ namespace Minetia
 
                 while (_mainKwList != null && _mainKwList.Count > 0 && _failCount <= 3)
                 {
-                    _cts.Token.ThrowIfCancellationRequested();
+                    cts.Token.ThrowIfCancellationRequested();
 
                     _sonKwList = new Keyword().GetSimilarKeyword(_mainKwList[0].KeyWord.Trim());
 
@@ -397,7 +400,7 @@ namespace Minetia
                     {
                         while(_sonKwList.Count > 0)
                         {
-                            _cts.Token.ThrowIfCancellationRequested();
+                            cts.Token.ThrowIfCancellationRequested();
 
                             int page = new Keyword().CheckCollectStatus(_sonKwList[0].KeyWord);
                             if(page == 0 || page >= 30)
@@ -412,7 +415,7 @@ namespace Minetia
 
                             while (_sonKwList[0] != null && _sonKwList[0].Page <= 30 && _failCount <= 3 && _sonKwList[0].Status == 1)
                             {
-                                _cts.Token.ThrowIfCancellationRequested();
+                                cts.Token.ThrowIfCancellationRequested();
 
                                 try
                                 {
@@ -425,7 +428,7 @@ namespace Minetia
 
                                     new Keyword().UpdateSonKeywordPage(_sonKwList[0].KeyWord, _sonKwList[0].Page);
 
-                                    string url = "https://www.google.com/search?q=" + _sonKwList[0].KeyWord + "+site:https://wa.me&start=" + start.ToString();
+                                    string url = "https://www.google.com/search?q=" + Uri.EscapeDataString(_sonKwList[0].KeyWord) + "+site:https://wa.me&start=" + start.ToString();
                                     gBrowser.LoadUrlAsync(url);
 
                                     Thread.Sleep(new Random().Next(minTime * 1000, maxTime * 1000) * 10 + intervalTime * 1000);
@@ -454,7 +457,11 @@ namespace Minetia
             }
             catch (OperationCanceledException)
             {
-                StopShow();
+                // 已重新开始时不能停掉新的爬取
+                if (cts == _cts)
+                {
+                    StopShow();
+                }
             }
             catch (Exception ex)
             {
@@ -524,7 +531,7 @@ namespace Minetia
                                 case -1:
                                     break;
                                 case 1:
-                                    _collectCount++;
+                                    Interlocked.Increment(ref _collectCount);
                                     await Dispatcher.BeginInvoke(new Action(() => this.textBlockStatus.Text = "已爬取：" + _collectCount.ToString() + "条"));
                                     break;
                                 case 407:

@@ -35,10 +35,11 @@ namespace Minetia
         public WindowCollectRecord()
         {
             InitializeComponent();
-            // Must be set so the grid's WaList binding resolves.
-            this.DataContext = this;   //数据绑定
-
             this.WaList = new ObservableCollection<WaProfile>();
+
+            // Must be set after WaList exists: WaList raises no change notice, so the grid's
+            // binding reads it only once here.
+            this.DataContext = this;   //数据绑定
         }
 
         // 转义SQL字符串中的单引号

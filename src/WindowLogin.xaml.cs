@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
@@ -94,8 +95,16 @@ namespace Minetia
                 buttonLogin.Content = "登录中...";
                 buttonLogin.IsEnabled = false;
                 var version = Assembly.GetExecutingAssembly().GetName().Version;
-                string url = $"{Properties.Settings.Default.Root}/applogin?v={version}&account={account}&pw={password}";
-                var response = await GlobalVars.GlobalHcApp.GetAsync(url);
+                string url = $"{Properties.Settings.Default.Root}/applogin?v={version}";
+                //账号密码放在POST表单中，不进URL
+                var c = new FormUrlEncodedContent(
+                        new[]
+                        {
+                            new KeyValuePair<string, string>("account", account),
+                            new KeyValuePair<string, string>("pw", password)
+                        }
+                    );
+                var response = await GlobalVars.GlobalHcApp.PostAsync(url, c);
                 string body = await response.Content.ReadAsStringAsync();
                 buttonLogin.Content = "登录";
                 buttonLogin.IsEnabled = true;

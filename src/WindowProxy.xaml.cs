@@ -280,13 +280,13 @@ namespace Minetia
                     // A default handler uses the system proxy settings.
                     httpClientHandler = new HttpClientHandler();
                 }
-                HttpClient httpClient = new HttpClient(httpClientHandler);
+                using HttpClient httpClient = new HttpClient(httpClientHandler);
 
                 // The indicator is hidden after the response. Each catch also hides it, because an
                 // exception skips that line.
                 gridTestNet.Visibility = Visibility.Visible;
                 string testUrl = "https://www.google.com";
-                HttpResponseMessage response = await httpClient.GetAsync(testUrl);
+                using HttpResponseMessage response = await httpClient.GetAsync(testUrl);
                 gridTestNet.Visibility = Visibility.Hidden;
 
                 // Only 200 OK counts as reachable. Any other final status shows the failure

@@ -77,7 +77,7 @@ namespace AppServer
             switch (path)
             {
                 case "/applogin":
-                    string account = query["account"] ?? string.Empty;
+                    string account = HttpUtility.ParseQueryString(body)["account"] ?? string.Empty;
                     if (!_userIds.ContainsKey(account))
                     {
                         _userIds[account] = "u" + (_userIds.Count + 1);

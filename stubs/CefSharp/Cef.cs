@@ -1,7 +1,7 @@
-// Stand-in for the CefSharp browser runtime: no Chromium engine runs here. Initialize builds the
-// HTTP client of the stand-in ChromiumWebBrowser, which loads pages over plain HTTP, with the user
-// agent and the proxy command-line arguments: proxy-server (ip:port or ip:port@user:pw),
-// no-proxy-server, or neither for the system's proxy.
+// Stand-in for the CefSharp browser runtime: no Chromium engine runs here. Initialize keeps the
+// settings from which each stand-in ChromiumWebBrowser builds its HTTP client: the user agent and
+// the proxy command-line arguments, proxy-server (ip:port, as Chromium takes it, with no user or
+// password), no-proxy-server, or neither for the system's proxy.
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -18,33 +18,13 @@ namespace CefSharp
 
     public static class Cef
     {
-        internal static HttpClient Client = new HttpClient();
+        private static CefSettings _settings = new CefSettings();
 
         public static bool? IsInitialized { get; private set; }
 
         public static bool Initialize(CefSettings settings)
         {
-            var handler = new HttpClientHandler();
-            if (settings.CefCommandLineArgs.TryGetValue("proxy-server", out var proxyServer))
-            {
-                var parts = proxyServer.Split(new[] { '@' }, 2);
-                var proxy = new WebProxy(parts[0]);
-                if (parts.Length == 2)
-                {
-                    var login = parts[1].Split(new[] { ':' }, 2);
-                    proxy.Credentials = new NetworkCredential(login[0], login[1]);
-                }
-                handler.Proxy = proxy;
-            }
-            else if (settings.CefCommandLineArgs.ContainsKey("no-proxy-server"))
-            {
-                handler.UseProxy = false;
-            }
-            Client = new HttpClient(handler);
-            if (!string.IsNullOrEmpty(settings.UserAgent))
-            {
-                Client.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", settings.UserAgent);
-            }
+            _settings = settings;
             IsInitialized = true;
             return true;
         }
@@ -53,6 +33,44 @@ namespace CefSharp
         {
             IsInitialized = false;
         }
+
+        // A proxy that asks for a user and password gets them from proxyCredentials.
+        internal static HttpClient CreateClient(ICredentials proxyCredentials)
+        {
+            var handler = new HttpClientHandler();
+            if (_settings.CefCommandLineArgs.TryGetValue("proxy-server", out var proxyServer))
+            {
+                handler.Proxy = new WebProxy(proxyServer) { Credentials = proxyCredentials };
+            }
+            else if (_settings.CefCommandLineArgs.ContainsKey("no-proxy-server"))
+            {
+                handler.UseProxy = false;
+            }
+            var client = new HttpClient(handler);
+            if (!string.IsNullOrEmpty(_settings.UserAgent))
+            {
+                client.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", _settings.UserAgent);
+            }
+            return client;
+        }
+    }
+
+    public interface IWebBrowser
+    {
+    }
+
+    public interface IBrowser
+    {
+    }
+
+    public interface IAuthCallback : IDisposable
+    {
+        void Continue(string username, string password);
+    }
+
+    public interface IRequestHandler
+    {
+        bool GetAuthCredentials(IWebBrowser chromiumWebBrowser, IBrowser browser, string originUrl, bool isProxy, string host, int port, string realm, string scheme, IAuthCallback callback);
     }
 
     public class BrowserFrame
@@ -63,5 +81,21 @@ namespace CefSharp
     public class FrameLoadEndEventArgs : EventArgs
     {
         public BrowserFrame Frame { get; set; }
+    }
+}
+
+namespace CefSharp.Handler
+{
+    public class RequestHandler : IRequestHandler
+    {
+        bool IRequestHandler.GetAuthCredentials(IWebBrowser chromiumWebBrowser, IBrowser browser, string originUrl, bool isProxy, string host, int port, string realm, string scheme, IAuthCallback callback)
+        {
+            return GetAuthCredentials(chromiumWebBrowser, browser, originUrl, isProxy, host, port, realm, scheme, callback);
+        }
+
+        protected virtual bool GetAuthCredentials(IWebBrowser chromiumWebBrowser, IBrowser browser, string originUrl, bool isProxy, string host, int port, string realm, string scheme, IAuthCallback callback)
+        {
+            return false;
+        }
     }
 }
