@@ -237,14 +237,14 @@ namespace Minetia
         {
             try
             {
-                MinetiaApp newMinetiaApp = new MinetiaApp();
-                var result = await newMinetiaApp.CheckUpdateAsync();
+                MinetiaApp minetiaApp = new MinetiaApp();
+                var result = await minetiaApp.CheckUpdateAsync();
                 switch (result)
                 {
                     case 2:
                         if (System.Windows.MessageBox.Show("发现新版本，建议更新使用，确定要更新吗", "软件更新", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question) == MessageBoxResult.Yes)
                         {
-                            if (newMinetiaApp.Update())
+                            if (minetiaApp.Update())
                             {
                                 Close();
                             }
@@ -256,7 +256,7 @@ namespace Minetia
                         break;
                     case 3:
                         System.Windows.MessageBox.Show("发现新版本，请更新", "软件更新", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Question);
-                        if (newMinetiaApp.Update())
+                        if (minetiaApp.Update())
                         {
                             Close();
                         }
@@ -266,7 +266,7 @@ namespace Minetia
                         }
                         break;
                     case 4:
-                        if (newMinetiaApp.Update())
+                        if (minetiaApp.Update())
                         {
                             Close();
                         }
@@ -627,8 +627,8 @@ namespace Minetia
             {
                 var html = await gBrowser.GetSourceAsync();
                 var gSearch = new GSearch();
-                var num = gSearch.GetWaHref(html, _kwList[0].KeyWord);
-                switch (num)
+                var result = gSearch.GetWaHref(html, _kwList[0].KeyWord);
+                switch (result)
                 {
                     case 1:
                         _failCount = 0;

@@ -153,13 +153,13 @@ namespace Minetia
                         {
                             while (reader.Read())
                             {
-                                System.Text.RegularExpressions.Regex regex1 = new System.Text.RegularExpressions.Regex(@"(?<=\+\d{3})\d{3}");
+                                System.Text.RegularExpressions.Regex phoneRegex = new System.Text.RegularExpressions.Regex(@"(?<=\+\d{3})\d{3}");
                                 // Replaces the three digits after a plus and three digits, once.
                                 // Example: +8613812345678 becomes +861***12345678. A number
                                 // without a leading plus is shown unchanged.
-                                string phone = regex1.Replace(reader["phone"].ToString(), "***", 1);
-                                System.Text.RegularExpressions.Regex regex2 = new System.Text.RegularExpressions.Regex(@".{3}@");
-                                string email = regex2.Replace(reader["email"].ToString(), "***@", 1);
+                                string phone = phoneRegex.Replace(reader["phone"].ToString(), "***", 1);
+                                System.Text.RegularExpressions.Regex emailRegex = new System.Text.RegularExpressions.Regex(@".{3}@");
+                                string email = emailRegex.Replace(reader["email"].ToString(), "***@", 1);
 
                                 this.WaList.Add(new WaProfile { WaAccount = reader["wa_account"].ToString(), WaName = reader["wa_name"].ToString(), Phone = phone, Email = email, Address = reader["address"].ToString(), Categories = reader["categories"].ToString(), WaUrl = reader["wa_url"].ToString(), Websites = reader["websites"].ToString(), CollectTime = reader["collect_time"].ToString(), FbHref = reader["fb_href"].ToString(), IgHref = reader["ig_href"].ToString() });
                             }

@@ -175,56 +175,56 @@ namespace Minetia
                         using (var wb = new XLWorkbook())
                         {
                             var worksheet = wb.Worksheets.Add("WhatsApp");
-                            int row1 = 1;
+                            int headerColumn = 1;
                             if (checkBoxWaAccount.IsChecked == true)
                             {
-                                worksheet.Cell(1, row1).Value = "WhatsApp账号";
-                                row1++;
+                                worksheet.Cell(1, headerColumn).Value = "WhatsApp账号";
+                                headerColumn++;
                             }
                             if (checkBoxWaName.IsChecked == true)
                             {
-                                worksheet.Cell(1, row1).Value = "姓名";
-                                row1++;
+                                worksheet.Cell(1, headerColumn).Value = "姓名";
+                                headerColumn++;
                             }
                             if (checkBoxPhone.IsChecked == true)
                             {
-                                worksheet.Cell(1, row1).Value = "电话";
-                                row1++;
+                                worksheet.Cell(1, headerColumn).Value = "电话";
+                                headerColumn++;
                             }
                             if (checkBoxEmail.IsChecked == true)
                             {
-                                worksheet.Cell(1, row1).Value = "邮箱";
-                                row1++;
+                                worksheet.Cell(1, headerColumn).Value = "邮箱";
+                                headerColumn++;
                             }
                             if (checkBoxCategories.IsChecked == true)
                             {
-                                worksheet.Cell(1, row1).Value = "行业";
-                                row1++;
+                                worksheet.Cell(1, headerColumn).Value = "行业";
+                                headerColumn++;
                             }
                             if (checkBoxAddress.IsChecked == true)
                             {
-                                worksheet.Cell(1, row1).Value = "地址";
-                                row1++;
+                                worksheet.Cell(1, headerColumn).Value = "地址";
+                                headerColumn++;
                             }
                             if (checkBoxWebsites.IsChecked == true)
                             {
-                                worksheet.Cell(1, row1).Value = "网站";
-                                row1++;
+                                worksheet.Cell(1, headerColumn).Value = "网站";
+                                headerColumn++;
                             }
                             if (checkBoxWaUrl.IsChecked == true)
                             {
-                                worksheet.Cell(1, row1).Value = "WhatsApp链接";
-                                row1++;
+                                worksheet.Cell(1, headerColumn).Value = "WhatsApp链接";
+                                headerColumn++;
                             }
                             if (checkBoxFbHref.IsChecked == true)
                             {
-                                worksheet.Cell(1, row1).Value = "Facebook链接";
-                                row1++;
+                                worksheet.Cell(1, headerColumn).Value = "Facebook链接";
+                                headerColumn++;
                             }
                             if (checkBoxIgHref.IsChecked == true)
                             {
-                                worksheet.Cell(1, row1).Value = "Instagram链接";
-                                row1++;
+                                worksheet.Cell(1, headerColumn).Value = "Instagram链接";
+                                headerColumn++;
                             }
 
                             int i = 2;
@@ -234,56 +234,56 @@ namespace Minetia
                                 {
                                     break;
                                 }
-                                int row2 = 1;
+                                int column = 1;
                                 if (checkBoxWaAccount.IsChecked == true)
                                 {
-                                    worksheet.Cell(i, row2).Value = waProfile.WaAccount.ToString();
-                                    row2++;
+                                    worksheet.Cell(i, column).Value = waProfile.WaAccount.ToString();
+                                    column++;
                                 }
                                 if (checkBoxWaName.IsChecked == true)
                                 {
-                                    worksheet.Cell(i, row2).Value = waProfile.WaName.ToString();
-                                    row2++;
+                                    worksheet.Cell(i, column).Value = waProfile.WaName.ToString();
+                                    column++;
                                 }
                                 if (checkBoxPhone.IsChecked == true)
                                 {
-                                    worksheet.Cell(i, row2).Value = waProfile.Phone.ToString();
-                                    row2++;
+                                    worksheet.Cell(i, column).Value = waProfile.Phone.ToString();
+                                    column++;
                                 }
                                 if (checkBoxEmail.IsChecked == true)
                                 {
-                                    worksheet.Cell(i, row2).Value = waProfile.Email.ToString();
-                                    row2++;
+                                    worksheet.Cell(i, column).Value = waProfile.Email.ToString();
+                                    column++;
                                 }
                                 if (checkBoxCategories.IsChecked == true)
                                 {
-                                    worksheet.Cell(i, row2).Value = waProfile.Categories.ToString();
-                                    row2++;
+                                    worksheet.Cell(i, column).Value = waProfile.Categories.ToString();
+                                    column++;
                                 }
                                 if (checkBoxAddress.IsChecked == true)
                                 {
-                                    worksheet.Cell(i, row2).Value = waProfile.Address.ToString();
-                                    row2++;
+                                    worksheet.Cell(i, column).Value = waProfile.Address.ToString();
+                                    column++;
                                 }
                                 if (checkBoxWebsites.IsChecked == true)
                                 {
-                                    worksheet.Cell(i, row2).Value = waProfile.Websites.ToString();
-                                    row2++;
+                                    worksheet.Cell(i, column).Value = waProfile.Websites.ToString();
+                                    column++;
                                 }
                                 if (checkBoxWaUrl.IsChecked == true)
                                 {
-                                    worksheet.Cell(i, row2).Value = waProfile.WaUrl.ToString();
-                                    row2++;
+                                    worksheet.Cell(i, column).Value = waProfile.WaUrl.ToString();
+                                    column++;
                                 }
                                 if (checkBoxFbHref.IsChecked == true)
                                 {
-                                    worksheet.Cell(i, row2).Value = waProfile.FbHref.ToString();
-                                    row2++;
+                                    worksheet.Cell(i, column).Value = waProfile.FbHref.ToString();
+                                    column++;
                                 }
                                 if (checkBoxIgHref.IsChecked == true)
                                 {
-                                    worksheet.Cell(i, row2).Value = waProfile.IgHref.ToString();
-                                    row2++;
+                                    worksheet.Cell(i, column).Value = waProfile.IgHref.ToString();
+                                    column++;
                                 }
                                 i++;
                                 successCount++;

@@ -77,10 +77,10 @@ namespace Minetia
                 }
 
                 int maxTime = 4;
-                Match maxTimeMath = Regex.Match(textBoxMaxTime.Text.Trim(), @"^[1-9]\d*$");
-                if (maxTimeMath.Success)
+                Match maxTimeMatch = Regex.Match(textBoxMaxTime.Text.Trim(), @"^[1-9]\d*$");
+                if (maxTimeMatch.Success)
                 {
-                    maxTime = int.Parse(maxTimeMath.Value.ToString());
+                    maxTime = int.Parse(maxTimeMatch.Value.ToString());
                 }
                 else
                 {

@@ -10,7 +10,7 @@ namespace Minetia
     public partial class WindowTip : Window
     {
         private DispatcherTimer _timer;
-        private DispatcherTimer _faceOutTimer;
+        private DispatcherTimer _fadeOutTimer;
         /// <summary>
         /// Seconds the tip stays fully visible before it starts to fade.
         /// </summary>
@@ -70,10 +70,10 @@ namespace Minetia
                 // Each fade tick lowers Opacity by 0.05. Starting from the default of 1, the tip
                 // closes after about 15 ticks. The real tick rate is set by the dispatcher, not by
                 // the 1 ms requested.
-                _faceOutTimer = new DispatcherTimer();
-                _faceOutTimer.Interval = TimeSpan.FromMilliseconds(1);
-                _faceOutTimer.Tick += FadeOut;
-                _faceOutTimer.Start();
+                _fadeOutTimer = new DispatcherTimer();
+                _fadeOutTimer.Interval = TimeSpan.FromMilliseconds(1);
+                _fadeOutTimer.Tick += FadeOut;
+                _fadeOutTimer.Start();
                 // Stopping the show timer makes this tick run once. Otherwise every interval would
                 // start another fade timer.
                 _timer.Stop();
@@ -91,7 +91,7 @@ namespace Minetia
                 Opacity -= .05;
                 if (Opacity < .3)
                 {
-                    _faceOutTimer.Stop();
+                    _fadeOutTimer.Stop();
                     Close();
                 }
             }
