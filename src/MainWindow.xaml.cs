@@ -50,9 +50,9 @@ namespace Minetia
                 WaProfileList = new ObservableCollection<WaProfile>();
                 DataContext = this;
                 GlobalVars.GlobalHcApp = new HttpClient();
-                //从服务器上获取爬取配置和UserAgent_new
+                //从服务器上获取爬取配置和UserAgent
                 InitializeConf();
-                //同步关键字_new
+                //同步关键字
                 new Keyword().SyncKeyword();
             }
             catch (Exception ex)
@@ -65,13 +65,13 @@ namespace Minetia
         {
             try
             {
-                //第二步：初始化CEF类
+                //初始化CEF类
                 InitializeCef();
                 gBrowser = new ChromiumWebBrowser();
                 gBrowser.RequestHandler = new ProxyRequestHandler();
                 gBrowser.FrameLoadEnd += GoogleBrowser_FrameLoadEnd;
                 gridWeb.Children.Add(gBrowser);
-                //检查更新_new
+                //检查更新
                 CheckUpdate();
                 //检查登录状态
                 CheckLoginStatus();
@@ -187,9 +187,9 @@ namespace Minetia
             }
         }
         #endregion
-        #region 从服务器上获取爬取配置和UserAgent_new
+        #region 从服务器上获取爬取配置和UserAgent
         /// <summary>
-        /// 从服务器上获取爬取配置和UserAgent_new
+        /// 从服务器上获取爬取配置和UserAgent
         /// </summary>
         public async void InitializeConf()
         {
@@ -213,7 +213,7 @@ namespace Minetia
                             {
                                 Properties.Settings.Default.UserAgent = jo["user_agent"].ToString();
                             }
-                            //_new如果conf返回不为空，则更新用户使用的conf配置
+                            //如果conf返回不为空，则更新用户使用的conf配置
                             if (!string.IsNullOrEmpty(jo["conf"].ToString()))
                             {
                                 Properties.Settings.Default.Conf = jo["conf"].ToString();
@@ -229,9 +229,9 @@ namespace Minetia
             }
         }
         #endregion
-        #region 检查软件升级更新_new
+        #region 检查软件升级更新
         /// <summary>
-        /// 检查软件升级更新_new
+        /// 检查软件升级更新
         /// </summary>
         public async void CheckUpdate()
         {
@@ -548,7 +548,7 @@ namespace Minetia
                         _kwList.RemoveAt(0);
                         continue;
                     }
-                    else//_new这次打开应用可以继续爬取其他关键词与其他页码
+                    else//这次打开应用可以继续爬取其他关键词与其他页码
                     {
                         if (pageStart >= 30)
                         {
@@ -635,7 +635,7 @@ namespace Minetia
                         new Keyword().UpdateSonKeywordStatus(_kwList[0].KeyWord, 1);
                         var minTime = Properties.Settings.Default.MinTime;
                         var maxTime = Properties.Settings.Default.MaxTime;
-                        //_new根据用户爬取配置获取是否完整WhatsApp个人资料，以及对应的隐藏规则
+                        //根据用户爬取配置获取是否完整WhatsApp个人资料，以及对应的隐藏规则
                         JObject joConf = (JObject)JsonConvert.DeserializeObject(Properties.Settings.Default.Conf);
                         foreach (var item in gSearch.UrlList)
                         {
