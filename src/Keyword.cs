@@ -337,7 +337,6 @@ namespace Minetia
                 CelSqlite celSqlite = new CelSqlite();
                 celSqlite.Query(sql, reader =>
                 {
-                    Log log = new Log();
                     while (reader.Read())
                     {
                         // ORDER BY DESC LIMIT 1 means at most one row is read. The cast requires
@@ -357,7 +356,7 @@ namespace Minetia
 
                     //更新关键词
                     int result = await service.PostAsync("syncKw", JsonConvert.SerializeObject(postData));
-                    if (result != 0 && result == 1)
+                    if (result == 1)
                     {
                         JObject jo = service.Jo;
                         // Rows are written only when both the transport result and the body's own

@@ -1221,10 +1221,7 @@ namespace Minetia
             //弹出提示信息，msg：提示内容
             try
             {
-                if (this != null)
-                {
-                    new WindowTip(msg) { Owner = this }.Show();
-                }
+                new WindowTip(msg) { Owner = this }.Show();
             }
             catch (Exception)
             {
@@ -1236,10 +1233,7 @@ namespace Minetia
             //弹出提示信息，msg：提示内容
             try
             {
-                if (this != null)
-                {
-                    new WindowTip(msg,time) { Owner = this }.Show();
-                }
+                new WindowTip(msg,time) { Owner = this }.Show();
             }
             catch (Exception)
             {

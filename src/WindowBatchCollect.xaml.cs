@@ -629,12 +629,9 @@ namespace Minetia
         {
             try
             {
-                if (this != null)
-                {
-                    WindowTip win = new WindowTip(msg);
-                    win.Owner = this;
-                    win.Show();
-                }
+                WindowTip win = new WindowTip(msg);
+                win.Owner = this;
+                win.Show();
             }
             catch (Exception)
             {

@@ -368,13 +368,10 @@ namespace Minetia
         {
             try
             {
-                if (this != null)
-                {
-                    // The tip is non-modal and owned by this window, so it closes with it.
-                    WindowTip windowTip = new WindowTip(msg);
-                    windowTip.Owner = this;
-                    windowTip.Show();
-                }
+                // The tip is non-modal and owned by this window, so it closes with it.
+                WindowTip windowTip = new WindowTip(msg);
+                windowTip.Owner = this;
+                windowTip.Show();
             }
             catch (Exception) { }
         }
@@ -384,12 +381,9 @@ namespace Minetia
         {
             try
             {
-                if (this != null)
-                {
-                    WindowTip windowTip = new WindowTip(msg, time);
-                    windowTip.Owner = this;
-                    windowTip.Show();
-                }
+                WindowTip windowTip = new WindowTip(msg, time);
+                windowTip.Owner = this;
+                windowTip.Show();
             }
             catch (Exception) { }
         }
@@ -429,7 +423,7 @@ namespace Minetia
             {
                 Log log = new Log();
                 log.Error(System.Reflection.MethodInfo.GetCurrentMethod().DeclaringType.FullName + "." + System.Reflection.MethodInfo.GetCurrentMethod().Name + "- " + ex.GetType().ToString() + "：" + ex.Message);
-                Tip("错误"); ;
+                Tip("错误");
             }
         }
 

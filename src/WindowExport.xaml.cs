@@ -237,52 +237,52 @@ namespace Minetia
                                 int column = 1;
                                 if (checkBoxWaAccount.IsChecked == true)
                                 {
-                                    worksheet.Cell(i, column).Value = waProfile.WaAccount.ToString();
+                                    worksheet.Cell(i, column).Value = waProfile.WaAccount;
                                     column++;
                                 }
                                 if (checkBoxWaName.IsChecked == true)
                                 {
-                                    worksheet.Cell(i, column).Value = waProfile.WaName.ToString();
+                                    worksheet.Cell(i, column).Value = waProfile.WaName;
                                     column++;
                                 }
                                 if (checkBoxPhone.IsChecked == true)
                                 {
-                                    worksheet.Cell(i, column).Value = waProfile.Phone.ToString();
+                                    worksheet.Cell(i, column).Value = waProfile.Phone;
                                     column++;
                                 }
                                 if (checkBoxEmail.IsChecked == true)
                                 {
-                                    worksheet.Cell(i, column).Value = waProfile.Email.ToString();
+                                    worksheet.Cell(i, column).Value = waProfile.Email;
                                     column++;
                                 }
                                 if (checkBoxCategories.IsChecked == true)
                                 {
-                                    worksheet.Cell(i, column).Value = waProfile.Categories.ToString();
+                                    worksheet.Cell(i, column).Value = waProfile.Categories;
                                     column++;
                                 }
                                 if (checkBoxAddress.IsChecked == true)
                                 {
-                                    worksheet.Cell(i, column).Value = waProfile.Address.ToString();
+                                    worksheet.Cell(i, column).Value = waProfile.Address;
                                     column++;
                                 }
                                 if (checkBoxWebsites.IsChecked == true)
                                 {
-                                    worksheet.Cell(i, column).Value = waProfile.Websites.ToString();
+                                    worksheet.Cell(i, column).Value = waProfile.Websites;
                                     column++;
                                 }
                                 if (checkBoxWaUrl.IsChecked == true)
                                 {
-                                    worksheet.Cell(i, column).Value = waProfile.WaUrl.ToString();
+                                    worksheet.Cell(i, column).Value = waProfile.WaUrl;
                                     column++;
                                 }
                                 if (checkBoxFbHref.IsChecked == true)
                                 {
-                                    worksheet.Cell(i, column).Value = waProfile.FbHref.ToString();
+                                    worksheet.Cell(i, column).Value = waProfile.FbHref;
                                     column++;
                                 }
                                 if (checkBoxIgHref.IsChecked == true)
                                 {
-                                    worksheet.Cell(i, column).Value = waProfile.IgHref.ToString();
+                                    worksheet.Cell(i, column).Value = waProfile.IgHref;
                                     column++;
                                 }
                                 i++;

@@ -250,12 +250,9 @@ namespace Minetia
         {
             try
             {
-                if (this != null)
-                {
-                    WindowTip wt = new WindowTip(msg);
-                    wt.Owner = this;
-                    wt.Show();
-                }
+                WindowTip wt = new WindowTip(msg);
+                wt.Owner = this;
+                wt.Show();
             }
             catch (Exception) { }
         }

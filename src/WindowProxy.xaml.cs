@@ -210,10 +210,7 @@ namespace Minetia
             // that showing a tip never breaks validation.
             try
             {
-                if (this != null)
-                {
-                    new WindowTip(msg) { Owner = this }.Show();
-                }
+                new WindowTip(msg) { Owner = this }.Show();
             }
             catch (Exception)
             { }

@@ -67,7 +67,7 @@ namespace Minetia
                 Match minTimeMatch = Regex.Match(textBoxMinTime.Text.Trim(), @"^[1-9]\d*$");
                 if (minTimeMatch.Success)
                 {
-                    minTime = int.Parse(minTimeMatch.Value.ToString());
+                    minTime = int.Parse(minTimeMatch.Value);
                 }
                 else
                 {
@@ -80,7 +80,7 @@ namespace Minetia
                 Match maxTimeMatch = Regex.Match(textBoxMaxTime.Text.Trim(), @"^[1-9]\d*$");
                 if (maxTimeMatch.Success)
                 {
-                    maxTime = int.Parse(maxTimeMatch.Value.ToString());
+                    maxTime = int.Parse(maxTimeMatch.Value);
                 }
                 else
                 {
@@ -102,7 +102,7 @@ namespace Minetia
                 Match intervalTimeMatch = Regex.Match(textBoxIntervalTime.Text.Trim(), @"^[1-9]\d*$");
                 if (intervalTimeMatch.Success)
                 {
-                    intervalTime = int.Parse(intervalTimeMatch.Value.ToString());
+                    intervalTime = int.Parse(intervalTimeMatch.Value);
                 }
                 else
                 {
@@ -133,10 +133,7 @@ namespace Minetia
         {
             try
             {
-                if (this != null)
-                {
-                    new WindowTip(msg) { Owner = this }.Show();
-                }
+                new WindowTip(msg) { Owner = this }.Show();
             }
             catch (Exception)
             { }

@@ -54,7 +54,7 @@ namespace Minetia
                 // Time is in seconds, so the default of 2 keeps the tip fully visible for about 2
                 // s.
                 _timer.Interval = TimeSpan.FromSeconds(Time);
-                _timer.Tick += TimerTick; ;
+                _timer.Tick += TimerTick;
                 _timer.Start();
             }
             catch (Exception exception)
